@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+
+namespace ZalnoTia.CardReport
+{
+    // Media types, format blocks, pin categories and device classes are
+    // looked up by GUID everywhere. The names are the ones DirectX and Media
+    // Foundation headers use.
+    internal static class GuidNames
+    {
+        public static readonly Guid PinSet = new Guid("8C134960-51AD-11CF-878A-94F801C10000");
+        public static readonly Guid TopologySet = new Guid("720D4AC0-7533-11D0-A5D6-28DB04C10000");
+        public static readonly Guid StandardMediums = new Guid("4747B320-62CE-11CF-A5D6-28DB04C10000");
+        public static readonly Guid Colossus2Audio = new Guid("6337A7D7-9F2F-4FF7-8ECE-14A549D48C2E");
+        public static readonly Guid I2cDiagnostic = new Guid("3D23B637-97FE-422A-9DB1-244210BD72F6");
+        public static readonly Guid Stream = new Guid("E436EB83-524F-11CE-9F53-0020AF0BA770");
+        public static readonly Guid Mpeg2Transport = new Guid("E06D8023-DB46-11CF-B4D1-00805F6CBBEA");
+        private static readonly Dictionary<Guid, string> Names = Build();
+
+        public static string Describe(Guid id)
+        {
+            string name;
+            return Names.TryGetValue(id, out name) ? name + " " + Braced(id) : Braced(id);
+        }
+
+        public static string Name(Guid id)
+        {
+            string name;
+            return Names.TryGetValue(id, out name) ? name : null;
+        }
+
+        public static string Braced(Guid id)
+        {
+            return id.ToString("B").ToUpperInvariant();
+        }
+
+        // A set is the vendor's when it has no known name or is listed
+        // under "vendor:".
+        public static bool IsVendorSet(Guid set)
+        {
+            string name = Name(set);
+            return name == null || name.StartsWith("vendor:", StringComparison.Ordinal);
+        }
+
+        private static Dictionary<Guid, string> Build()
+        {
+            var names = new Dictionary<Guid, string>();
+            Action<string, string> add = (guid, name) => names[new Guid(guid)] = name;
+            add("00000000-0000-0000-0000-000000000000", "GUID_NULL");
+
+            // Major types
+            add("73646976-0000-0010-8000-00AA00389B71", "MEDIATYPE_Video");
+            add("73647561-0000-0010-8000-00AA00389B71", "MEDIATYPE_Audio");
+            add("E436EB83-524F-11CE-9F53-0020AF0BA770", "MEDIATYPE_Stream");
+            add("0482DDE1-7817-11CF-8A03-00AA006ECB65", "MEDIATYPE_AnalogVideo");
+            add("0482DEE1-7817-11CF-8A03-00AA006ECB65", "MEDIATYPE_AnalogAudio");
+            add("F72A76E1-EB0A-11D0-ACE4-0000C0CC16BA", "MEDIATYPE_VBI");
+            add("670AEA80-3A82-11D0-B79B-00AA003767A7", "MEDIATYPE_AUXLine21Data");
+            add("E06D8020-DB46-11CF-B4D1-00805F6CBBEA", "MPEG2_PES");
+            add("E06D8022-DB46-11CF-B4D1-00805F6CBBEA", "MPEG2_PROGRAM");
+            add("E06D8023-DB46-11CF-B4D1-00805F6CBBEA", "MPEG2_TRANSPORT");
+
+            // Sub types
+            add("E436EB8E-524F-11CE-9F53-0020AF0BA770", "MEDIASUBTYPE_None");
+            add("32595559-0000-0010-8000-00AA00389B71", "MEDIASUBTYPE_YUY2");
+            add("59565955-0000-0010-8000-00AA00389B71", "MEDIASUBTYPE_UYVY");
+            add("3231564E-0000-0010-8000-00AA00389B71", "MEDIASUBTYPE_NV12");
+            add("34363248-0000-0010-8000-00AA00389B71", "MEDIASUBTYPE_H264");
+            add("34363268-0000-0010-8000-00AA00389B71", "MEDIASUBTYPE_h264");
+            add("31435641-0000-0010-8000-00AA00389B71", "MEDIASUBTYPE_AVC1");
+            add("E436EB7D-524F-11CE-9F53-0020AF0BA770", "MEDIASUBTYPE_RGB24");
+            add("E436EB7E-524F-11CE-9F53-0020AF0BA770", "MEDIASUBTYPE_RGB32");
+            add("00000001-0000-0010-8000-00AA00389B71", "MEDIASUBTYPE_PCM");
+            add("00001600-0000-0010-8000-00AA00389B71", "MEDIASUBTYPE_MPEG_ADTS_AAC");
+            add("00001610-0000-0010-8000-00AA00389B71", "MEDIASUBTYPE_MPEG_HEAAC");
+            add("000000FF-0000-0010-8000-00AA00389B71", "MEDIASUBTYPE_RAW_AAC1");
+            add("E06D8026-DB46-11CF-B4D1-00805F6CBBEA", "MEDIASUBTYPE_MPEG2_VIDEO");
+            add("E06D802B-DB46-11CF-B4D1-00805F6CBBEA", "MEDIASUBTYPE_MPEG2_AUDIO");
+            add("E06D802C-DB46-11CF-B4D1-00805F6CBBEA", "MEDIASUBTYPE_DOLBY_AC3");
+            add("138AA9A4-1EE2-4C5B-988E-19ABFDBC8A11", "MEDIASUBTYPE_MPEG2_TRANSPORT_STRIDE");
+            add("F4AEB342-0329-4FDD-A8FD-4AFF4926C978", "KSDATAFORMAT_SUBTYPE_BDA_MPEG2_TRANSPORT");
+            add("6DBA3190-67BD-11CF-A0F7-0020AFD156E4", "KSDATAFORMAT_SUBTYPE_ANALOG");
+            add("0482DDE2-7817-11CF-8A03-00AA006ECB65", "MEDIASUBTYPE_AnalogVideo_NTSC_M");
+            add("0482DDE5-7817-11CF-8A03-00AA006ECB65", "MEDIASUBTYPE_AnalogVideo_PAL_B");
+            add("6E8D4A22-310C-11D0-B79A-00AA003767A7", "MEDIASUBTYPE_Line21_BytePair");
+            add("6E8D4A23-310C-11D0-B79A-00AA003767A7", "MEDIASUBTYPE_Line21_GOPPacket");
+            add("6E8D4A24-310C-11D0-B79A-00AA003767A7", "MEDIASUBTYPE_Line21_VBIRawData");
+            add("33214CC1-011F-11D2-B4B1-00A0D102CFBE", "KSDATAFORMAT_SUBTYPE_CC");
+            add("F72A76E2-EB0A-11D0-ACE4-0000C0CC16BA", "KSDATAFORMAT_SUBTYPE_NABTS");
+            add("F72A76E3-EB0A-11D0-ACE4-0000C0CC16BA", "KSDATAFORMAT_SUBTYPE_TELETEXT");
+            add("CA20D9A0-3E3E-11D1-9BF9-00C04FBBDEBF", "KSDATAFORMAT_SUBTYPE_RAW8");
+
+            // Format blocks (the specifier on a data range)
+            add("0F6417D6-C318-11D0-A43F-00A0C9223196", "FORMAT_None");
+            add("05589F80-C356-11CE-BF01-00AA0055595A", "FORMAT_VideoInfo");
+            add("F72A76A0-EB0A-11D0-ACE4-0000C0CC16BA", "FORMAT_VideoInfo2");
+            add("05589F81-C356-11CE-BF01-00AA0055595A", "FORMAT_WaveFormatEx");
+            add("E06D80E3-DB46-11CF-B4D1-00805F6CBBEA", "FORMAT_MPEG2Video");
+            add("0482DDE0-7817-11CF-8A03-00AA006ECB65", "FORMAT_AnalogVideo");
+            add("F72A76E0-EB0A-11D0-ACE4-0000C0CC16BA", "FORMAT_VBI");
+            add("2017BE05-6629-4248-AAED-7E1A47BC9B9C", "KSDATAFORMAT_SPECIFIER_H264_VIDEO");
+
+            // Pin categories
+            add("FB6C4281-0353-11D1-905F-0000C0CC16BA", "PIN_CATEGORY_CAPTURE");
+            add("FB6C4282-0353-11D1-905F-0000C0CC16BA", "PIN_CATEGORY_PREVIEW");
+            add("FB6C4283-0353-11D1-905F-0000C0CC16BA", "PIN_CATEGORY_ANALOGVIDEOIN");
+            add("FB6C4284-0353-11D1-905F-0000C0CC16BA", "PIN_CATEGORY_VBI");
+            add("FB6C4285-0353-11D1-905F-0000C0CC16BA", "PIN_CATEGORY_VIDEOPORT");
+            add("FB6C4286-0353-11D1-905F-0000C0CC16BA", "PIN_CATEGORY_NABTS");
+            add("FB6C4287-0353-11D1-905F-0000C0CC16BA", "PIN_CATEGORY_EDS");
+            add("FB6C4288-0353-11D1-905F-0000C0CC16BA", "PIN_CATEGORY_TELETEXT");
+            add("FB6C4289-0353-11D1-905F-0000C0CC16BA", "PIN_CATEGORY_CC");
+            add("FB6C428A-0353-11D1-905F-0000C0CC16BA", "PIN_CATEGORY_STILL");
+            add("FB6C428B-0353-11D1-905F-0000C0CC16BA", "PIN_CATEGORY_TIMECODE");
+            add("FB6C428C-0353-11D1-905F-0000C0CC16BA", "PIN_CATEGORY_VIDEOPORT_VBI");
+
+            // Device categories
+            add("65E8773D-8F56-11D0-A3B9-00A0C9223196", "KSCATEGORY_CAPTURE");
+            add("65E8773E-8F56-11D0-A3B9-00A0C9223196", "KSCATEGORY_RENDER");
+            add("6994AD05-93EF-11D0-A3CC-00A0C9223196", "KSCATEGORY_VIDEO");
+            add("6994AD04-93EF-11D0-A3CC-00A0C9223196", "KSCATEGORY_AUDIO");
+            add("A799A800-A46D-11D0-A18C-00A02401DCD4", "KSCATEGORY_TVTUNER");
+            add("A799A801-A46D-11D0-A18C-00A02401DCD4", "KSCATEGORY_CROSSBAR");
+            add("A799A802-A46D-11D0-A18C-00A02401DCD4", "KSCATEGORY_TVAUDIO");
+            add("19689BF6-C384-48FD-AD51-90E58C79F70B", "KSCATEGORY_ENCODER");
+            add("7A5DE1D3-01A1-452C-B481-4FA2B96271E8", "KSCATEGORY_MULTIPLEXER");
+            add("0A4252A0-7E70-11D0-A5D6-28DB04C10000", "KSCATEGORY_SPLITTER");
+            add("07DAD660-22F1-11D1-A9F4-00C04FBBDE8F", "KSCATEGORY_VBICODEC");
+            add("71985F48-1CA1-11D3-9CC8-00C04F7971E0", "KSCATEGORY_BDA_NETWORK_TUNER");
+            add("FD0A5AF4-B41D-11D2-9C95-00C04F7971E0", "KSCATEGORY_BDA_RECEIVER_COMPONENT");
+            add("085AFF00-62CE-11CF-A5D6-28DB04C10000", "KSCATEGORY_BRIDGE");
+            add("1E84C900-7E70-11D0-A5D6-28DB04C10000", "KSCATEGORY_DATACOMPRESSOR");
+            add("A5DCBF10-6530-11D2-901F-00C04FB951ED", "GUID_DEVINTERFACE_USB_DEVICE");
+            add("860BB310-5D01-11D0-BD3B-00A0C911CE86", "CLSID_VideoInputDeviceCategory");
+
+            // Property sets used through filter control interfaces
+            add("8C134960-51AD-11CF-878A-94F801C10000", "KSPROPSETID_Pin");
+            add("1D58C920-AC9B-11CF-A5D6-28DB04C10000", "KSPROPSETID_Connection");
+            add("1464EDA5-6A8F-11D1-9AA7-00A0C9223196", "KSPROPSETID_General");
+            add("720D4AC0-7533-11D0-A5D6-28DB04C10000", "KSPROPSETID_Topology");
+            add("65AABA60-98AE-11CF-A10D-0020AFD156E4", "KSPROPSETID_Stream");
+            add("C6E13360-30AC-11D0-A18C-00A0C9118956", "PROPSETID_VIDCAP_VIDEOPROCAMP");
+            add("C6E13350-30AC-11D0-A18C-00A0C9118956", "PROPSETID_VIDCAP_VIDEODECODER");
+            add("C6E13370-30AC-11D0-A18C-00A0C9118956", "PROPSETID_VIDCAP_CAMERACONTROL");
+            add("C6E13343-30AC-11D0-A18C-00A0C9118956", "PROPSETID_VIDCAP_VIDEOCOMPRESSION");
+            add("C6E13344-30AC-11D0-A18C-00A0C9118956", "PROPSETID_VIDCAP_DROPPEDFRAMES");
+            add("6A2E0610-28E4-11D0-A18C-00A0C9118956", "PROPSETID_VIDCAP_VIDEOENCODER");
+            add("6A2E0640-28E4-11D0-A18C-00A0C9118956", "PROPSETID_VIDCAP_CROSSBAR");
+            add("6A2E0650-28E4-11D0-A18C-00A0C9118956", "PROPSETID_VIDCAP_TVAUDIO");
+            add("6A2E0670-28E4-11D0-A18C-00A0C9118956", "PROPSETID_VIDCAP_VIDEOCONTROL");
+            add("6A2E0605-28E4-11D0-A18C-00A0C9118956", "PROPSETID_TUNER");
+            add("B5730A90-1A2C-11CF-8C23-00AA006B6814", "PROPSETID_EXT_DEVICE");
+            add("53171960-148E-11D2-9979-0000C0CC16BA", "PROPSETID_ALLOCATOR_CONTROL");
+            add("F162C607-7B35-496F-AD7F-2DCA3B46B718", "KSPROPSETID_VBICAP_PROPERTIES");
+
+            // Medium sets
+            add("4747B320-62CE-11CF-A5D6-28DB04C10000", "KSMEDIUMSETID_Standard");
+
+            // Codec API and Hauppauge property sets
+            add("49CC4C43-CA83-4AD4-A9AF-F3696AF666DF", "ENCAPIPARAM_BITRATE");
+            add("703F16A9-3D48-44A1-B077-018DFF915D19", "ENCAPIPARAM_PEAK_BITRATE");
+            add("EE5FB25C-C713-40D1-9D58-C0D7241E250F", "ENCAPIPARAM_BITRATE_MODE");
+            add("1C0608E9-370C-4710-8A58-CB6181C42423", "CODECAPI_AVEncCommonRateControlMode");
+            add("F7222374-2144-4815-B550-A37F8E12EE52", "CODECAPI_AVEncCommonMeanBitRate");
+            add("9651EAE4-39B9-4EBF-85EF-D7F444EC7465", "CODECAPI_AVEncCommonMaxBitRate");
+            add("FCBF57A3-7EA5-4B0C-9644-69B40C39C391", "CODECAPI_AVEncCommonQuality");
+            add("9D3ECD55-89E8-490A-970A-0C9548D5A56E", "CODECAPI_AVEncCommonLowLatency");
+            add("57CBB9B8-116F-4951-B40C-C2A035ED8F17", "CODECAPI_AVEncCommonFormatConstraint");
+            add("95F31B26-95A4-41AA-9303-246A7FC6EEF1", "CODECAPI_AVEncMPVGOPSize");
+            add("8D390AAC-DC5C-4200-B57F-814D04BABAB2", "CODECAPI_AVEncMPVDefaultBPictureCount");
+            add("DABB534A-1D99-4284-975A-D90E2239BAA1", "CODECAPI_AVEncMPVProfile");
+            add("6EE40C40-A60C-41EF-8F50-37C2249E2CB3", "CODECAPI_AVEncMPVLevel");
+            add("ACB5DE96-7B93-4C2F-8825-B0295FA93BF4", "CODECAPI_AVEncMPVFrameFieldMode");
+            add("EE6CAD62-D305-4248-A50E-E1B255F7CAF8", "CODECAPI_AVEncH264CABACEnable");
+            add("EA85E7C3-9567-4D99-87C4-02C1C278CA7C", "CODECAPI_AVEncVideoOutputFrameRate");
+            add("1074DF28-7E0F-47A4-A453-CDD73870F5CE", "CODECAPI_AVEncVideoEncodeDimension");
+            add("BEDE146D-B616-4DC7-92B2-F5D9FA9298F7", "CODECAPI_AVEncInputVideoSystem");
+            add("921295BB-4FCA-4679-AAB8-9E2A1D753384", "CODECAPI_AVEncAudioMeanBitRate");
+            add("6337A7D7-9F2F-4FF7-8ECE-14A549D48C2E", "vendor: HAUP_AUDIO_PROPERTY");
+            add("33438E86-2CA0-4428-8214-601E3496FF8D", "vendor: HAUP_VIDEO_PROPERTY");
+            add("9BA6C1A9-D872-4E89-81F2-B3F9DA1F3E32", "vendor: HAUP_SYSTEM_PROPERTY");
+            add("00DE36AB-E323-4D2F-B324-28625C9F57C2", "vendor: PROPSETID_CXFALCON_CONTROL_PROPERTIES");
+            add("3D23B637-97FE-422A-9DB1-244210BD72F6", "vendor: I2C diagnostic");
+            add("15E56CE0-53CB-11D3-AE0C-00A0C9B03BA8", "vendor: I2C");
+            add("45000070-30AC-11D0-A18C-00A0C9B03BAA", "vendor: I2C");
+
+            return names;
+        }
+    }
+}
