@@ -14,6 +14,10 @@ namespace ZalnoTia.CardReport
         // Configuration manager result codes
         public const int CR_SUCCESS = 0x00000000;
 
+        // Devnode status bits (CM_Get_DevNode_Status)
+        public const uint DN_STARTED = 0x00000008;
+        public const uint DN_HAS_PROBLEM = 0x00000400;
+
         // CM_*_DevNode and the COM entry points live in the system DLLs.
         [DllImport("cfgmgr32.dll", CharSet = CharSet.Unicode)]
         public static extern int CM_Locate_DevNodeW(out uint devInst, string deviceId, uint flags);
