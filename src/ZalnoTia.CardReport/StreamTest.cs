@@ -190,7 +190,7 @@ namespace ZalnoTia.CardReport
         /// </summary>
         private static IPin StreamPin(IBaseFilter filter)
         {
-            List<IPin> outputs = Pins(filter).Where(p => p.QueryDirection(out PinDirection d) == 0 && d == PinDirection.Output).ToList();
+            List<IPin> outputs = Pins(filter, PinDirection.Output).ToList();
             return outputs.FirstOrDefault(p => DeviceInventory.MajorType(p) is Guid major
                                                && (major == GuidNames.Stream || major == GuidNames.Mpeg2Transport))
                 ?? outputs.FirstOrDefault();
@@ -198,17 +198,20 @@ namespace ZalnoTia.CardReport
 
         private static IPin FirstPin(IBaseFilter filter, PinDirection direction)
         {
-            return Pins(filter).FirstOrDefault(p => p.QueryDirection(out PinDirection d) == 0 && d == direction)
+            return Pins(filter, direction).FirstOrDefault()
                 ?? throw new InvalidOperationException("a filter of the graph has no " + direction + " pin");
         }
 
-        private static IEnumerable<IPin> Pins(IBaseFilter filter)
+        private static IEnumerable<IPin> Pins(IBaseFilter filter, PinDirection direction)
         {
             Check(filter.EnumPins(out IEnumPins pins));
             IPin[] one = new IPin[1];
             while (pins.Next(1, one, out int fetched) == 0 && fetched == 1)
             {
-                yield return one[0];
+                if (one[0].QueryDirection(out PinDirection d) == 0 && d == direction)
+                {
+                    yield return one[0];
+                }
             }
         }
 
