@@ -54,6 +54,8 @@ public class ReportWriterTests
             "REPORT STOPPED: the driver did not answer within 30 seconds (during: open)",
         }, lines);
         Assert.Equal("open", ReportWriter.UnfinishedStep(lines));
+        // A stream test or chip check appended after the report's end can be cut off the same way.
+        Assert.Equal("open", ReportWriter.UnfinishedStep(new[] { ReportWriter.EndLine, "", "[stream test]" }.Concat(lines)));
         Assert.Equal(new[] { "hang" }, ReportWriter.SkippedSteps(lines));
     }
 

@@ -402,7 +402,7 @@ internal sealed class ReportWriter : IDisposable
         string? open = null;
         foreach (var line in lines)
         {
-            if (line == EndLine) return null;
+            if (line == EndLine) open = null;
             if (line.StartsWith(Begin, StringComparison.Ordinal)) open = line.Substring(Begin.Length);
             else if (open is not null && line.StartsWith(Finish + open + " ", StringComparison.Ordinal)) open = null;
         }
