@@ -31,12 +31,14 @@ internal sealed class ReportRun
     private readonly Redaction _redaction = new(Environment.UserName, Environment.MachineName, Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
 
     private volatile bool _stop;
+    private volatile bool _timedOut;
     private CardFacts _facts = new();
     private List<DeviceRecord> _devices = [];
     private List<(FilterRecord Filter, List<Guid> Pins)> _filters = [];
     private List<string> _skip = [];
 
-    public ReportRun(Action<RunEvent> tell) => _tell = tell;
+    // Once the watchdog has given up on a run, the run's thread tells nothing more.
+    public ReportRun(Action<RunEvent> tell) => _tell = e => { if (!_timedOut || e.Kind == RunEvent.Kinds.TimedOut) tell(e); };
 
     public string? ReportPath { get; private set; }
     public bool CanTestStream => _filters.Count > 0;
@@ -70,7 +72,6 @@ internal sealed class ReportRun
     private void Start(Action<ReportWriter> work)
     {
         ReportWriter? report = null;
-        var timedOut = false;
 
         var thread = new Thread(() =>
         {
@@ -81,7 +82,7 @@ internal sealed class ReportRun
             }
             catch (Exception error)
             {
-                if (timedOut) return;
+                if (_timedOut) return;
                 try { report?.Abandon($"the tool failed: {error.GetType().Name}: {error.Message}"); }
                 catch (IOException) { }
                 _tell(new() { Kind = RunEvent.Kinds.Failed, Text = error.Message, Path = ReportPath });
@@ -102,7 +103,7 @@ internal sealed class ReportRun
                 var (step, elapsed) = task.Value;
                 if (elapsed > TooSlow)
                 {
-                    timedOut = true;
+                    _timedOut = true;
                     report!.Abandon($"the driver did not answer within {((int)TooSlow.TotalSeconds).ToString(CultureInfo.InvariantCulture)} seconds");
                     _tell(new() { Kind = RunEvent.Kinds.TimedOut, Text = step, Path = ReportPath });
                     return;
