@@ -22,6 +22,8 @@ namespace ZalnoTia.CardReport
         private readonly ReportWriter _report;
         private readonly InputChoice _choice;
         private readonly bool _hasChoices;
+        /// <summary>The pin enumerators and pins this run was handed, one entry each time.</summary>
+        private readonly List<object> _wrappers = new List<object>();
 
         /// <summary>One sentence that says what this run made of the card.</summary>
         public string Outcome { get; private set; }
@@ -144,6 +146,10 @@ namespace ZalnoTia.CardReport
             }
             finally
             {
+                foreach (object wrapper in _wrappers)
+                {
+                    Marshal.ReleaseComObject(wrapper);
+                }
                 if (crossbar != null)
                 {
                     if (routedBefore >= 0)
@@ -188,7 +194,7 @@ namespace ZalnoTia.CardReport
         /// The output pin that carries the stream: the first one whose first
         /// type is a stream or an MPEG-2 transport, else the first output pin.
         /// </summary>
-        private static IPin StreamPin(IBaseFilter filter)
+        private IPin StreamPin(IBaseFilter filter)
         {
             List<IPin> outputs = Pins(filter, PinDirection.Output).ToList();
             return outputs.FirstOrDefault(p => DeviceInventory.MajorType(p) is Guid major
@@ -196,18 +202,20 @@ namespace ZalnoTia.CardReport
                 ?? outputs.FirstOrDefault();
         }
 
-        private static IPin FirstPin(IBaseFilter filter, PinDirection direction)
+        private IPin FirstPin(IBaseFilter filter, PinDirection direction)
         {
             return Pins(filter, direction).FirstOrDefault()
                 ?? throw new InvalidOperationException("a filter of the graph has no " + direction + " pin");
         }
 
-        private static IEnumerable<IPin> Pins(IBaseFilter filter, PinDirection direction)
+        private IEnumerable<IPin> Pins(IBaseFilter filter, PinDirection direction)
         {
             Check(filter.EnumPins(out IEnumPins pins));
+            _wrappers.Add(pins);
             IPin[] one = new IPin[1];
             while (pins.Next(1, one, out int fetched) == 0 && fetched == 1)
             {
+                _wrappers.Add(one[0]);
                 if (one[0].QueryDirection(out PinDirection d) == 0 && d == direction)
                 {
                     yield return one[0];
