@@ -293,7 +293,9 @@ namespace ZalnoTia.CardReport
                 + "closed captions, VITC, widescreen signalling - VBI processor "
                 + (vdp
                     ? "at " + Address((byte)facts.VdpAddress.Value)
-                        + ", powered " + (facts.VdpPoweredDown == false ? "up" : "down")
+                        + (facts.VdpPoweredDown.HasValue
+                            ? ", powered " + (facts.VdpPoweredDown.Value ? "down" : "up")
+                            : ", power: no answer")
                     : "has no address");
 
             bool sdp = facts.SdpAnswers == true;
