@@ -35,7 +35,7 @@ namespace ZalnoTia.CardReport
             _facts = facts;
         }
 
-        public void Run(List<(FilterRecord Filter, List<Guid> Interfaces)> filters)
+        public void Run(List<(FilterRecord Filter, List<Guid> Categories)> filters)
         {
             _report.Section("chip check");
             _report.Line("note     : I2C reads through the driver's diagnostic set,"

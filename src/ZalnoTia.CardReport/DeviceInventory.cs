@@ -31,7 +31,7 @@ namespace ZalnoTia.CardReport
             _facts = facts;
         }
 
-        public static List<(FilterRecord Record, List<Guid> Categories)> Openable(List<FilterRecord> filters)
+        public static List<(FilterRecord Filter, List<Guid> Categories)> Openable(List<FilterRecord> filters)
         {
             return filters
                 .Where(f => f.HasProxy && f.SymbolicLink.Length > 0 && f.Device.Present)

@@ -34,7 +34,7 @@ internal sealed class ReportRun
     private volatile bool _timedOut;
     private CardFacts _facts = new();
     private List<DeviceRecord> _devices = [];
-    private List<(FilterRecord Filter, List<Guid> Pins)> _filters = [];
+    private List<(FilterRecord Filter, List<Guid> Categories)> _filters = [];
     private List<string> _skip = [];
 
     // Once the watchdog has given up on a run, the run's thread tells nothing more.
@@ -148,13 +148,13 @@ internal sealed class ReportRun
         var drivers = SystemInventory.DriverState(devices);
         var inventory = new DeviceInventory(report, _facts);
         _filters = DeviceInventory.Openable(filters);
-        var crossbar = _filters.FirstOrDefault(f => DeviceInventory.IsCrossbar(f.Pins)).Filter;
+        var crossbar = _filters.FirstOrDefault(f => DeviceInventory.IsCrossbar(f.Categories)).Filter;
         var before = crossbar != null && !_stop ? inventory.Routing(crossbar, "routing before") : null;
 
         for (var i = 0; i < _filters.Count && !_stop; i++)
         {
             Step($"Reading {_filters[i].Filter.FriendlyName}");
-            inventory.Describe(_filters[i].Filter, _filters[i].Pins, i + 1);
+            inventory.Describe(_filters[i].Filter, _filters[i].Categories, i + 1);
         }
 
         if (_stop)

@@ -36,7 +36,7 @@ namespace ZalnoTia.CardReport
             _hasChoices = hasChoices;
         }
 
-        public void Run(List<(FilterRecord Filter, List<Guid> Pins)> filters)
+        public void Run(List<(FilterRecord Filter, List<Guid> Categories)> filters)
         {
             _report.Section("stream test");
             List<string> busy = SystemInventory.BusyPrograms();
@@ -44,10 +44,10 @@ namespace ZalnoTia.CardReport
                 ? "none running that may hold the tuner"
                 : string.Join(", ", busy) + " may hold the tuner"));
 
-            FilterRecord source = filters.Where(f => DeviceInventory.IsEncoder(f.Pins))
-                .Concat(filters.Where(f => DeviceInventory.IsCapture(f.Pins)))
+            FilterRecord source = filters.Where(f => DeviceInventory.IsEncoder(f.Categories))
+                .Concat(filters.Where(f => DeviceInventory.IsCapture(f.Categories)))
                 .Select(f => f.Filter).FirstOrDefault();
-            FilterRecord crossbarRecord = filters.FirstOrDefault(f => DeviceInventory.IsCrossbar(f.Pins)).Filter;
+            FilterRecord crossbarRecord = filters.FirstOrDefault(f => DeviceInventory.IsCrossbar(f.Categories)).Filter;
             if (source == null)
             {
                 NotRun("the card has no encoder or capture filter that can be opened");
