@@ -169,16 +169,16 @@ namespace ZalnoTia.CardReport
             {
                 _line("sdp      : 0x5A = " + Hex(status)
                     + ", an analogue picture is "
-                    + ((status[0] & SdpPedestalRegister) != 0
+                    + ((status[0] & 0x01) != 0
                         ? "detected"
                         : "not detected"));
             }
             if (standard != null && standard.Length == 1)
             {
                 _line("sdp      : 0x52 = " + Hex(standard)
-                    + ", standard " + (standard[0] & OpticalBlockLength)
+                    + ", standard " + (standard[0] & 0x0F)
                         .ToString(CultureInfo.InvariantCulture)
-                    + ", " + ((standard[0] & OpticalBlockLength) >= 12
+                    + ", " + ((standard[0] & 0x0F) >= 12
                         ? "625"
                         : "525") + " lines");
             }
@@ -234,9 +234,9 @@ namespace ZalnoTia.CardReport
         private void ReadOptical(byte[] maps)
         {
             HashSet<byte> taken = new HashSet<byte> { IoMap };
-            foreach (byte register in maps)
+            foreach (byte map in maps)
             {
-                taken.Add((byte)(register & ~0x01));
+                taken.Add((byte)(map & ~0x01));
             }
 
             _facts.OpticalAddress = 0;
