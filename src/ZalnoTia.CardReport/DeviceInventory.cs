@@ -452,7 +452,7 @@ namespace ZalnoTia.CardReport
             foreach (PinFactory factory in PinFactories(filter))
             {
                 _report.Line("  factory " + factory.Id.ToString(CultureInfo.InvariantCulture) + " : " +
-                             (factory.DataFlow == 1 ? "in " : factory.DataFlow == 2 ? "out" : "?  ") +
+                             (factory.DataFlow == (uint)KsPin.KsPinDataFlow.KSPIN_DATAFLOW_IN ? "in " : factory.IsOutput ? "out" : "?  ") +
                              " \"" + factory.Name + "\" " + GuidNames.Describe(factory.Category) +
                              " communication " + factory.Communication.ToString(CultureInfo.InvariantCulture) +
                              ", instances " + factory.Current.ToString(CultureInfo.InvariantCulture) +
@@ -538,7 +538,7 @@ namespace ZalnoTia.CardReport
 
         private static string End(uint node, uint pin)
         {
-            return node == 0xFFFFFFFFU
+            return node == KsData.FilterNode
                 ? "pin" + pin.ToString(CultureInfo.InvariantCulture)
                 : "node" + node.ToString(CultureInfo.InvariantCulture) +
                   "." + pin.ToString(CultureInfo.InvariantCulture);
@@ -570,27 +570,27 @@ namespace ZalnoTia.CardReport
                     }
                     _report.Line("  sets    : " + sets.Count.ToString(CultureInfo.InvariantCulture));
                 });
-            foreach (Guid set2 in sets)
+            foreach (Guid setId in sets)
             {
-                _report.Attempt(step + "set " + GuidNames.Braced(set2), delegate
+                _report.Attempt(step + "set " + GuidNames.Braced(setId), delegate
                     {
                         List<string> supported = new List<string>();
                         for (uint id = 0; id < KsSetSupport; id++)
                         {
-                            Guid current = set2;
+                            Guid current = setId;
                             int hr = set.QuerySupported(ref current, id, out uint access);
                             if (hr >= 0 && access != 0)
                             {
                                 supported.Add(id.ToString(CultureInfo.InvariantCulture) +
                                               ((access & 1) != 0 ? "R" : "") + ((access & 2) != 0 ? "W" : ""));
-                                if (set2 == GuidNames.I2cDiagnostic && id == 2 && (access & 1) != 0
+                                if (setId == GuidNames.I2cDiagnostic && id == 2 && (access & 1) != 0
                                     && _facts.I2cFilter == null)
                                 {
                                     _facts.I2cFilter = record.FriendlyName;
                                 }
                             }
                         }
-                        _report.Line("  set     : " + GuidNames.Describe(set2) + " ids " +
+                        _report.Line("  set     : " + GuidNames.Describe(setId) + " ids " +
                                      (supported.Count == 0 ? "none below 256" : string.Join(" ", supported)));
                     });
             }
@@ -774,8 +774,7 @@ namespace ZalnoTia.CardReport
                 Marshal.WriteInt32(property, 20, (int)ask);
                 if (pin.HasValue)
                 {
-                    uint factory = pin.Value;
-                    Marshal.WriteInt32(property, 24, (int)factory);
+                    Marshal.WriteInt32(property, 24, (int)pin.Value);
                 }
                 if (size == 0)
                 {
