@@ -98,9 +98,9 @@ internal sealed class ReportRun
             while (thread.IsAlive)
             {
                 Thread.Sleep(250);
-                var task = report?.Current;
-                if (task is null) continue;
-                var (step, elapsed) = task.Value;
+                var current = report?.Current;
+                if (current is null) continue;
+                var (step, elapsed) = current.Value;
                 if (elapsed > TooSlow)
                 {
                     _timedOut = true;
@@ -168,8 +168,8 @@ internal sealed class ReportRun
 
         // Read again now that every device has been opened, so that anything the tool changed is shown.
         report.Section("audit");
-        var diff = SystemInventory.DriverState(devices);
-        var changed = drivers.Except(diff).Concat(diff.Except(drivers)).ToList();
+        var driversAfter = SystemInventory.DriverState(devices);
+        var changed = drivers.Except(driversAfter).Concat(driversAfter.Except(drivers)).ToList();
         report.Line($"registry : the driver's values {(changed.Count == 0 ? "are unchanged" : "CHANGED while the tool ran:")}");
         foreach (var entry in changed.Take(40)) report.Line("  " + entry);
 
