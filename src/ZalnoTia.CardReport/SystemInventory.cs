@@ -328,14 +328,14 @@ namespace ZalnoTia.CardReport
                 foreach (string name in SubKeys(uninstall))
                 {
                     string display, publisher;
-                    using (RegistryKey parameters = Open(uninstall, name))
+                    using (RegistryKey entry = Open(uninstall, name))
                     {
-                        display = parameters?.GetValue("DisplayName") as string ?? "";
-                        publisher = parameters?.GetValue("Publisher") as string ?? "";
+                        display = entry?.GetValue("DisplayName") as string ?? "";
+                        publisher = entry?.GetValue("Publisher") as string ?? "";
                         if (new[] { "Hauppauge", "WinTV", "LAV Filters", "K-Lite" }
                             .Any(w => display.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0
                                 || publisher.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0))
-                            installed.Add(display + " " + parameters?.GetValue("DisplayVersion")
+                            installed.Add(display + " " + entry?.GetValue("DisplayVersion")
                                 + " (" + publisher + ")");
                     }
                 }
@@ -496,18 +496,18 @@ namespace ZalnoTia.CardReport
                 names.Add(name.Substring(3));
             }
 
-            var folders = new[] { ("drivers", drivers), ("System32", Path.Combine(windir, "System32")),
-                                  ("SysWOW64", Path.Combine(windir, "SysWOW64")) };
+            var folders = new[] { (Name: "drivers", Path: drivers), (Name: "System32", Path: Path.Combine(windir, "System32")),
+                                  (Name: "SysWOW64", Path: Path.Combine(windir, "SysWOW64")) };
             foreach (string name in names)
             {
-                var found = folders.Where(f => File.Exists(Path.Combine(f.Item2, name))).ToList();
+                var found = folders.Where(f => File.Exists(Path.Combine(f.Path, name))).ToList();
                 if (found.Count == 0)
                 {
                     yield return name + " : named by the INF, not installed";
                     continue;
                 }
-                string path = Path.Combine(found[0].Item2, name);
-                string line = name + " (" + string.Join(", ", found.Select(p => p.Item1)) + ")";
+                string path = Path.Combine(found[0].Path, name);
+                string line = name + " (" + string.Join(", ", found.Select(p => p.Name)) + ")";
                 try
                 {
                     FileInfo info = new FileInfo(path);
@@ -609,10 +609,10 @@ namespace ZalnoTia.CardReport
         {
             try
             {
-                using (RegistryKey class32 = Registry.ClassesRoot.OpenSubKey(
+                using (RegistryKey inprocServer = Registry.ClassesRoot.OpenSubKey(
                     "CLSID\\" + classId.ToString("B") + "\\InprocServer32"))
                 {
-                    string path = class32?.GetValue(null) as string;
+                    string path = inprocServer?.GetValue(null) as string;
                     if (path == null)
                         return null;
                     path = Environment.ExpandEnvironmentVariables(path.Trim('"'));
