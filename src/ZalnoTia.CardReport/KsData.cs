@@ -200,10 +200,10 @@ namespace ZalnoTia.CardReport
         // sits at a different offset.
         private static string Video(byte[] format, int header, uint? interlace)
         {
-            int width = (int)U32(format, header + 4),
-                height = (int)U32(format, header + 8);
+            uint width = U32(format, header + 4);
+            int height = (int)U32(format, header + 8);
             uint fourCc = U32(format, header + 16);
-            string text = I((uint)width) + "x" + Math.Abs(height).ToString(
+            string text = I(width) + "x" + Math.Abs(height).ToString(
                     CultureInfo.InvariantCulture)
                 + " " + (fourCc == 0 ? "RGB" : FourCc(fourCc)) + " "
                 + I(U16(format, header + 14)) + " bpp "
